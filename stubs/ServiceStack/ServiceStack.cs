@@ -37,10 +37,7 @@ namespace ServiceStack.ServiceInterface
     public class AuthenticateAttribute : Attribute
     {
     }
-}
 
-namespace ServiceStack.ServiceInterface
-{
     public class Service
     {
     }
