@@ -127,6 +127,10 @@ namespace NativeService
         public Response Post(CancelOrder request)
         {
             string status = CheckSignature(CryptBall, request.order.ToJson(), request.Signature);
+            if (status == null && (request.cancelOrder == null || request.cancelOrder.OrigClOrdID != request.order.ClOrdID))
+            {
+                status = "The cancel is not for the signed order";
+            }
             if (status != null)
             {
                 return new Response(false, status);

@@ -22,7 +22,7 @@ namespace NativeService
 
     public static class CryptProvider
     {
-        public static int Length = 512;
+        public static int Length = 2048;
         public static RSAKeyPair CreatePublicAndPrivateKeyPair(int length = -1)
         {
             if (length==-1)
@@ -205,8 +205,13 @@ namespace NativeService
 
         public void SetBitsAndClearQueue()
         {
-            bits = queue.ToArray();
-            queue.Clear();
+            List<Bit> dequeued = new List<Bit>();
+            Bit bit;
+            while (queue.TryDequeue(out bit))
+            {
+                dequeued.Add(bit);
+            }
+            bits = dequeued.ToArray();
         }
     }
     public class Bit

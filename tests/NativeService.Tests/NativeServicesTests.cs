@@ -145,12 +145,17 @@ namespace NativeService.Tests
         {
             SendKeys(keys, keys.PublicKey);
             NativeOrder order = Place("1", DateTime.UtcNow, keys);
+            CancelOrder request = new CancelOrder(Place("2", DateTime.UtcNow, keys), CryptProvider.Sign(order.ToJson(), keys), DateTime.UtcNow);
+            request.order = order;
+            Assert.False(Post<Response>("cancelorder", request).Success);
+            request.cancelOrder = null;
+            Assert.False(Post<Response>("cancelorder", request).Success);
+            request = new CancelOrder(order, request.Signature, DateTime.UtcNow);
             Beat(0);
-            CancelOrder request = new CancelOrder(order, CryptProvider.Sign(order.ToJson(), keys), DateTime.UtcNow);
 
             Assert.True(Post<Response>("cancelorder", request).Success);
             Assert.Equal(respType.OrderCancelSubmit, Beat(1).bits[0].Type);
-            Assert.Empty(GetOrders(GetOrdersMode.All, DateTime.MinValue, DateTime.MinValue));
+            Assert.Equal(new string[] { "2" }, GetOrders(GetOrdersMode.All, DateTime.MinValue, DateTime.MinValue));
             Assert.False(Post<Response>("cancelorder", request).Success);
         }
 

@@ -18,6 +18,7 @@ namespace NativeService.Tests
             Assert.True(CryptProvider.VerifySign("text", signature, keys));
             Assert.False(CryptProvider.VerifySign("texts", signature, keys));
             Assert.True(new CryptBall(keys.PublicKey).VerifySign("text", signature));
+            Assert.Equal(2048, Convert.FromBase64String(signature).Length * 8);
         }
 
         public static Order MakeOrder(TradeType alertType, OrderType orderType, SecurityType securityType)
@@ -70,6 +71,22 @@ namespace NativeService.Tests
             {
                 Thread.CurrentThread.CurrentCulture = culture;
             }
+        }
+
+        [Fact]
+        public void NoBitIsLostWhileTheBatchIsTaken()
+        {
+            HeartBeatResponse heartBeat = new HeartBeatResponse();
+            Thread adder = new Thread(() => { for (int i = 0; i < 100000; i++) { heartBeat.Add(new Bit()); } });
+            int taken = 0;
+            adder.Start();
+            while (adder.IsAlive)
+            {
+                heartBeat.SetBitsAndClearQueue();
+                taken += heartBeat.bits.Length;
+            }
+            heartBeat.SetBitsAndClearQueue();
+            Assert.Equal(100000, taken + heartBeat.bits.Length);
         }
     }
 }
