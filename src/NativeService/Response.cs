@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace NativeService
 {
     public class Response
