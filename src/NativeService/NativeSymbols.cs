@@ -91,18 +91,18 @@ namespace NativeService
         public static int Length = CryptProvider.Length;
 
         private RSACryptoServiceProvider rsaProvider = null;
-        private RSAPKCS1SignatureFormatter RSAFormatter = null;
-        private RSAPKCS1SignatureDeformatter RSADeformatter = null;
-        private SHA1Managed SHhash = new SHA1Managed();
+        private RSAPKCS1SignatureFormatter rsaFormatter = null;
+        private RSAPKCS1SignatureDeformatter rsaDeformatter = null;
+        private SHA1Managed hash = new SHA1Managed();
 
         public CryptBall(string key)
         {            
             rsaProvider = new RSACryptoServiceProvider();
             rsaProvider.FromXmlString(key);
-            RSAFormatter = new RSAPKCS1SignatureFormatter(rsaProvider);
-            RSAFormatter.SetHashAlgorithm("SHA1");
-            RSADeformatter = new RSAPKCS1SignatureDeformatter(rsaProvider);
-            RSADeformatter.SetHashAlgorithm("SHA1");
+            rsaFormatter = new RSAPKCS1SignatureFormatter(rsaProvider);
+            rsaFormatter.SetHashAlgorithm("SHA1");
+            rsaDeformatter = new RSAPKCS1SignatureDeformatter(rsaProvider);
+            rsaDeformatter.SetHashAlgorithm("SHA1");
         }
 
         public void Reload(string key)
@@ -115,8 +115,8 @@ namespace NativeService
             byte[] encryptedSignatureData;
             lock (_mlock)
             {
-                encryptedSignatureData = RSAFormatter.
-                CreateSignature(SHhash.ComputeHash(
+                encryptedSignatureData = rsaFormatter.
+                CreateSignature(hash.ComputeHash(
                  new UnicodeEncoding().GetBytes(data)));
             }
 
@@ -129,8 +129,8 @@ namespace NativeService
             bool verified = false;
             lock (_mlock)
             {
-                verified = RSADeformatter.
-               VerifySignature(SHhash.ComputeHash(
+                verified = rsaDeformatter.
+               VerifySignature(hash.ComputeHash(
                                 new UnicodeEncoding().GetBytes(data)),
                                 Convert.FromBase64String(signature));
             }
